@@ -1,0 +1,14 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace ForeverLauncher
+{
+/// <summary>
+/// Update check outcomes. Unavailable is 0, so it is the default value.
+/// </summary>
+public enum UpdateState{Unavailable,UpToDate,Available,Rejected}
+
+
+}
