@@ -82,7 +82,7 @@ namespace ForeverLauncher
             if (bytes[7] != 0x43)
                 throw GameSettingsCodec.Invalid();
 
-            Dictionary<string, object> manifest = LocalJson.Parse(File.ReadAllText(LocalJson.Child(root, "TMHub-files.json")));
+            Dictionary<string, object> manifest = LocalJson.Parse(File.ReadAllText(LocalJson.Child(root, "EvnoZo-files.json")));
             object rawHelpers;
             Dictionary<string, object> helpers = manifest.TryGetValue("helpers", out rawHelpers) ? rawHelpers as Dictionary<string, object> : null;
             string expected = helpers == null ? string.Empty : LocalJson.Text(helpers, "TMForever.ScoreCodec.exe");
@@ -180,7 +180,7 @@ namespace ForeverLauncher
             // way.
             string full = Path.GetFullPath(value).TrimEnd('\\');
             LocalJson.NoLinks(full);
-            string prefix = state.TrimEnd('\\') + "\\";
+            string prefix = state.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("The game settings folder is outside player storage.");
             string relative = full.Substring(prefix.Length);
@@ -220,7 +220,7 @@ namespace ForeverLauncher
         {
             if (File.Exists(snapshot)) return GameSettingsCodec.CreateEngineSnapshot(Decode(snapshot));
             var candidates = new List<string>();
-            string base0 = LocalJson.Child(state, "UserData/" + ConfigName.Replace('/', '\\'));
+            string base0 = LocalJson.Child(state, "UserData/" + ConfigName.Replace('/', Path.DirectorySeparatorChar));
             if (File.Exists(base0)) candidates.Add(base0);
             foreach (string marker in new[] { "last-launch.json", "last-offline-launch.json" })
             {

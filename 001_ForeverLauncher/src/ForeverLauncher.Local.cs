@@ -102,8 +102,8 @@ namespace ForeverLauncher
                 throw new InvalidDataException("Unsafe file path.");
             // The trailing separator is appended so a sibling folder such as "State2" cannot pass
             // a prefix check against "State".
-            string rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
-            string value = Path.GetFullPath(Path.Combine(root, relative.Replace('/', '\\')));
+            string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string value = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
             if (!value.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("A file path leaves its folder.");
             NoLinks(value);

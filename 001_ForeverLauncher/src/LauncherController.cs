@@ -789,7 +789,7 @@ namespace ForeverLauncher
             Installation.AssertSafeForGameUpdate(gameRoot, plan.Version);
             string updateRoot = Path.Combine(state, "Updates"); Directory.CreateDirectory(updateRoot);
             string helper = Path.Combine(updateRoot, "ApplyUpdate-" + Guid.NewGuid().ToString("N") + ".exe");
-            string currentExe = Process.GetCurrentProcess().MainModule.FileName;
+            string currentExe = System.Reflection.Assembly.GetEntryAssembly().Location;
             // Applies the update from a copy of this executable, since the running launcher file
             // cannot be replaced while in use. The copy's hash must match before it is trusted.
             File.Copy(currentExe, helper);

@@ -73,7 +73,7 @@ namespace ForeverLauncher {
             bool recoveryReady = false;
             try {
                 using (new UpdateLease()) {
-                    string staging = Path.GetFullPath(updates).TrimEnd('\\') + "\\";
+                    string staging = Path.GetFullPath(updates).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     path = Path.GetFullPath(path);
                     LocalJson.NoLinks(path);
                     // The plan must sit directly under the Updates staging folder, carry the
@@ -98,7 +98,7 @@ namespace ForeverLauncher {
                     int parentPid = Convert.ToInt32(plan["parent_pid"], CultureInfo.InvariantCulture);
                     DateTime parentStarted = DateTime.ParseExact(LocalJson.Text(plan, "parent_started", ""), "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                     string parentPath = Path.GetFullPath(LocalJson.Text(plan, "parent_path", ""));
-                    string myPath = Process.GetCurrentProcess().MainModule.FileName;
+                    string myPath = Assembly.GetEntryAssembly().Location;
                     LocalJson.NoLinks(parentPath);
                     // The helper only proceeds when the parent launcher file is byte-identical to
                     // the running helper, compared by hash.

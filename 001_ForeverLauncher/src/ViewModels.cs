@@ -82,6 +82,15 @@ namespace ForeverLauncher {
         public double Points { get; set; }
     }
 
+    public sealed class ServerCard {
+        public string Login { get; set; }
+        public string Name { get; set; }
+        public int Players { get; set; }
+        public string Map { get; set; }
+        public bool Online { get; set; }
+        public bool Event { get; set; }
+    }
+
     /// <summary>
     /// Both lists are created up front so the community page can bind and enumerate them before the
     /// first refresh; Profile alone stays null until the profile loads.

@@ -1,0 +1,1 @@
+# Client-Campaigns.ps1 (body pending)

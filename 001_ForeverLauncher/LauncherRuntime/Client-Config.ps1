@@ -1,0 +1,1 @@
+# Client-Config.ps1 (body pending)

@@ -1,0 +1,1 @@
+# Client-Stats.ps1 (body pending)

@@ -1,0 +1,1 @@
+# Game-Runner.ps1 (body pending)

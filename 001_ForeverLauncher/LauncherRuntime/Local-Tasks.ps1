@@ -1,0 +1,1 @@
+# Local-Tasks.ps1 (body pending)

@@ -1,0 +1,4 @@
+using Xunit;
+namespace ForeverLauncher.Tests {
+    public class SmokeTests { [Fact] public void Builds() { Assert.NotNull(typeof(ForeverLauncher.Program)); } }
+}
