@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Windows.Forms;
 using GBX.NET;
 using TMForever.ScoreCodec;
 using Xunit;
@@ -68,6 +70,54 @@ namespace ForeverLauncher.Tests
             Assert.Equal(1, Decode(text, Sha(text), out reply));
             Assert.StartsWith("{\"ok\":false,\"error\":", reply);
             Assert.False(File.Exists(Path.Combine(temp, "out.gbx")));
+        }
+    }
+
+    public class CompressedGameSettingsTests
+    {
+        /// <summary>Writes the seed with another width, compressed, as a profile's Default.SystemConfig.Gbx.</summary>
+        private static string Write(string profile, int width)
+        {
+            string file = Path.Combine(profile, "Config", "Default.SystemConfig.Gbx");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, ScoreCodecTests.Compressed(GameSettingsCodec.Apply(ScoreCodecTests.Seed, new Dictionary<string, object> { { "resolutionWidth", width } })));
+            return file;
+        }
+
+        [Fact]
+        public void ReadsSavesAndResetsCompressedConfigs()
+        {
+            string userData = null, offline = null;
+            using (var h = new LauncherHarness((root, state) =>
+            {
+                userData = Write(Path.Combine(state, "UserData"), 1280);
+                File.SetLastWriteTimeUtc(userData, DateTime.UtcNow.AddMinutes(-5));
+                string profile = Path.Combine(state, "Players", "player1", "Offline-v1");
+                offline = Write(profile, 1600);
+                File.WriteAllText(Path.Combine(state, "last-offline-launch.json"), "{\"mode\":\"Offline\",\"profile\":\"" + profile + "\"}");
+            }))
+            {
+                Assert.Equal(1600m, h.Find<NumericUpDown>("game-resolutionWidth").Value);
+                h.Find<NumericUpDown>("game-resolutionWidth").Value = 1920;
+                h.Run("save-game-settings");
+                Assert.Equal("Game settings saved. They apply to your next online or offline game.", h.Text("status"));
+                Assert.Equal(1920m, h.Find<NumericUpDown>("game-resolutionWidth").Value);
+                h.Run("reset-game-settings");
+                Assert.Equal(1024m, h.Find<NumericUpDown>("game-resolutionWidth").Value);
+                Assert.Equal(ScoreCodecTests.Seed, File.ReadAllBytes(userData));
+                Assert.Equal(ScoreCodecTests.Seed, File.ReadAllBytes(offline));
+            }
+        }
+
+        [Fact]
+        public void RefusesAChangedHelper()
+        {
+            using (var h = new LauncherHarness((root, state) =>
+            {
+                Write(Path.Combine(state, "UserData"), 1280);
+                File.AppendAllText(Path.Combine(root, "TMForever.ScoreCodec.exe"), " ");
+            }))
+                Assert.Equal("The game settings component is missing or changed. Repair the installation.", h.Text("game-settings-status"));
         }
     }
 }
