@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -70,6 +70,32 @@ namespace ForeverLauncher.Tests
         }
 
         [Fact]
+        public void PlayOnlineSignsInThroughTheHubBeforeTheGameStarts()
+        {
+            using (var h = new LauncherHarness())
+            {
+                h.Find<TextBox>("login").Text = "drift_queen";
+                h.Find<TextBox>("password").Text = "sideways-all-day";
+                h.Click("play-online");
+                h.WaitFor(() => h.Text("status") == "Game closed. Your local progress has been saved.");
+                Assert.Equal("Signed in as Drift Queen.", h.Text("community-status"));
+            }
+        }
+
+        [Fact]
+        public void JoinServerRefusesAnOfflineServer()
+        {
+            using (var h = new LauncherHarness())
+            {
+                SignIn(h, "racer_one", "correct-horse-1");
+                h.Find<ListView>("servers").Items[2].Selected = true;
+                h.Click("join-server");
+                Assert.Equal("Refresh Servers and select an online server.", h.Text("status"));
+                Assert.False(Directory.Exists(Path.Combine(h.State, "Players")));
+            }
+        }
+
+        [Fact]
         public void SessionRefusedByTheHubSignsInAgainWithThePassword()
         {
             var first = new CommunityService();
@@ -109,15 +135,16 @@ namespace ForeverLauncher.Tests
                 foreach (var answer in new[] { Tuple.Create("text/html", "<p>Sign in</p>", "Community response is not JSON."),
                     Tuple.Create("application/json", "{\"x\":\"" + new string('x', HttpsCommunityTransport.MaximumResponseBytes) + "\"}", "Community response is too large.") })
                 {
-                    Task serve = Task.Run(delegate
+                    var serve = new Thread(delegate ()
                     {
                         HttpListenerContext context = listener.GetContext();
                         byte[] body = Encoding.UTF8.GetBytes(answer.Item2);
                         context.Response.ContentType = answer.Item1;
                         try { context.Response.OutputStream.Write(body, 0, body.Length); context.Response.Close(); } catch (Exception) { }
                     });
+                    serve.Start();
                     Assert.Equal(answer.Item3, Assert.Throws<InvalidDataException>(() => new CommunityService().Refresh("racer_one", "correct-horse-1")).Message);
-                    serve.Wait();
+                    serve.Join();
                 }
             }
             finally { target = null; listener.Close(); }
