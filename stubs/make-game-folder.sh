@@ -20,8 +20,6 @@ rows=""
 for f in TmForever.exe TmForever-Classic.exe TmForeverLauncher.exe TMForever.ScoreCodec.exe; do
   [ -f "$dest/$f" ] && rows="$rows${rows:+,}{\"path\":\"$f\",\"sha256\":\"$(sha "$dest/$f")\"}"
 done
-# Until the game stand-ins exist, the manifest still lists the launcher so that it is never empty.
-[ -n "$rows" ] || rows="{\"path\":\"ForeverLauncher.exe\",\"sha256\":\"$(sha "$dest/ForeverLauncher.exe")\"}"
 printf '{"files":[%s]}\n' "$rows" > "$dest/EvnoZo-content.json"
 printf '[Community]\r\nFamily=ForeverCommunity\r\nStatus=complete\r\n' > "$dest/community-install.ini"
 echo "$dest"

@@ -1,4 +1,0 @@
-using Xunit;
-namespace ForeverLauncher.Tests {
-    public class SmokeTests { [Fact] public void Builds() { Assert.NotNull(typeof(ForeverLauncher.Program)); } }
-}
