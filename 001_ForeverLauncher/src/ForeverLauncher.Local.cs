@@ -72,9 +72,9 @@ namespace ForeverLauncher
         {
             if (value == null || value.IndexOfAny(new[] { '"', '\r', '\n', '\0' }) >= 0)
                 throw new ArgumentException("Invalid process argument.");
-            // Trailing backslashes are removed because one directly before the closing quote would
+            // Trailing backslashes are doubled because one directly before the closing quote would
             // escape it on a process command line.
-            return "\"" + value.TrimEnd('\\') + "\"";
+            return "\"" + value + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\"";
         }
 
         public static void NoLinks(string path)

@@ -96,10 +96,11 @@ namespace ForeverLauncher
             RefreshLibrary();
             form.SetServiceStatus("Online service not checked", null);
             // Network and disk probes wait until the window is visible. They run in order so the
-            // settings reload's busy state is finished before the service calls start.
+            // settings reload's busy state is finished before the service calls start. The handler
+            // is async void, so a failed reload is reported here and the service calls still run.
             form.Shown += async delegate
             {
-                await ReloadGameSettings();
+                try { await ReloadGameSettings(); } catch (Exception error) { Status(SafeError(error), true); }
                 await ProbeService();
                 await RefreshCommunity();
             };
@@ -546,7 +547,7 @@ namespace ForeverLauncher
         {
             // This blocks a second runner only. Unlike Play, it does not check gameRunning
             // separately.
-            if (runnerActive) throw new InvalidOperationException("Close the game before opening its configurator.");
+            if (runnerActive) throw new InvalidDataException("Close the game before opening its configurator.");
             Installation.AssertCompleteForPlay(gameRoot);
             assertGameClosed();
             SetBusy(true); runnerActive = true; lastWorkerError = ""; lastNativeExitCode = 0;

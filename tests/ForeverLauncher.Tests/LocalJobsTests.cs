@@ -31,6 +31,16 @@ namespace ForeverLauncher.Tests
             Assert.Equal(1, LauncherHarness.RunMain(new[] { "--game-root", other }, out message));
             Assert.Equal("This is not the community game folder.", message);
             Directory.Delete(other, true);
+            // A stored snapshot whose music volume no editor can hold: the start reports it and still checks the service.
+            using (var h = new LauncherHarness(delegate (string root, string state)
+            {
+                byte[] seed = File.ReadAllBytes(Path.Combine(root, "LauncherRuntime", "Default.GameSettings.Gbx"));
+                int audio = Enumerable.Range(0, seed.Length - 3).First(i => BitConverter.ToUInt32(seed, i) == 0x0B00504Fu);
+                BitConverter.GetBytes(1e30f).CopyTo(seed, audio + 20);
+                Directory.CreateDirectory(Path.Combine(state, "GameSettings"));
+                File.WriteAllBytes(Path.Combine(state, "GameSettings", "Graphics.SystemConfig.Gbx"), seed);
+            }))
+                Assert.Equal("The operation could not be completed. Check files or export diagnostics from Support.", h.Text("status"));
         }
 
         [Fact]
