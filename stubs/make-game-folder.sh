@@ -5,8 +5,8 @@
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"; repo="$(dirname "$here")"
 dest="${1:-$here/.generated/Game}"
-launcher="$repo/001_ForeverLauncher/bin/Debug/net48"
-codec="$repo/002_TMForeverScoreCodec/bin/Debug/net48"
+launcher="$repo/ForeverLauncher/bin/Debug/net48"
+codec="$repo/TMForever.ScoreCodec/bin/Debug/net48"
 [ -f "$launcher/Launcher-integrity.json" ] || { echo "Build the solution first." >&2; exit 1; }
 rm -rf "$dest"; mkdir -p "$dest"
 cp -r "$launcher/." "$dest/"

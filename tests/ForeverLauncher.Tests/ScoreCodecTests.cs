@@ -13,7 +13,7 @@ namespace ForeverLauncher.Tests
 {
     public class ScoreCodecTests : IDisposable
     {
-        public static readonly byte[] Seed = File.ReadAllBytes(Path.Combine(LauncherHarness.Repo, "001_ForeverLauncher", "LauncherRuntime", "Default.GameSettings.Gbx"));
+        public static readonly byte[] Seed = File.ReadAllBytes(Path.Combine(LauncherHarness.Repo, "ForeverLauncher", "LauncherRuntime", "Default.GameSettings.Gbx"));
         private readonly string temp = Path.Combine(Path.GetTempPath(), "fl-codec-" + Guid.NewGuid().ToString("N"));
 
         public ScoreCodecTests() { Directory.CreateDirectory(temp); }
