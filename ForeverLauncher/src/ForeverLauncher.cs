@@ -11,8 +11,6 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace ForeverLauncher
 {

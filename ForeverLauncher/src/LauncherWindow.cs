@@ -1,10 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using System.Security.Cryptography.X509Certificates;
 
 namespace ForeverLauncher
 {

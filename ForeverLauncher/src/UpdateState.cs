@@ -1,8 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace ForeverLauncher
 {
 /// <summary>
