@@ -142,13 +142,13 @@ namespace ForeverLauncher
                         try { process.Kill(); } catch { }
                         throw new IOException("Reading game settings timed out. Existing settings were preserved.");
                     }
-                    string output0 = output.GetAwaiter().GetResult();
+                    string reply = output.GetAwaiter().GetResult();
                     drain.GetAwaiter().GetResult();
                     // Reply text over 8192 characters is refused before parsing, whatever the exit
                     // code.
-                    if (process.ExitCode != 0 || output0.Length > 8192)
+                    if (process.ExitCode != 0 || reply.Length > 8192)
                         throw GameSettingsCodec.Invalid();
-                    Dictionary<string, object> decoded = LocalJson.Parse(output0);
+                    Dictionary<string, object> decoded = LocalJson.Parse(reply);
                     object ok;
                     // The reply must carry a real boolean true and echo the hash of the bytes read
                     // here, tying the result to this exact input.
@@ -220,8 +220,8 @@ namespace ForeverLauncher
         {
             if (File.Exists(snapshot)) return GameSettingsCodec.CreateEngineSnapshot(Decode(snapshot));
             var candidates = new List<string>();
-            string base0 = LocalJson.Child(state, "UserData/" + ConfigName.Replace('/', Path.DirectorySeparatorChar));
-            if (File.Exists(base0)) candidates.Add(base0);
+            string userData = LocalJson.Child(state, "UserData/" + ConfigName.Replace('/', Path.DirectorySeparatorChar));
+            if (File.Exists(userData)) candidates.Add(userData);
             foreach (string marker in new[] { "last-launch.json", "last-offline-launch.json" })
             {
                 string path = LocalJson.Child(state, marker);

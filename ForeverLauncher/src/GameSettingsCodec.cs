@@ -72,9 +72,9 @@ namespace ForeverLauncher {
                     value = u == 1;
                 }
                 else if (f.Type == 'f') {
-                    float control = BitConverter.ToSingle(raw, at);
-                    if (float.IsNaN(control) || float.IsInfinity(control)) throw GameSettingsCodec.Invalid();
-                    value = control;
+                    float number = BitConverter.ToSingle(raw, at);
+                    if (float.IsNaN(number) || float.IsInfinity(number)) throw GameSettingsCodec.Invalid();
+                    value = number;
                 }
                 else value = (int)GameSettingsCodec.UInt(raw, at);
                 // Every supported key records its absolute byte offset, so Apply can later write

@@ -30,13 +30,13 @@ namespace ForeverLauncher {
         if((a&(FileAttributes.Directory|FileAttributes.ReparsePoint))!=0) throw new InvalidDataException("This installation is incomplete. Run the complete community setup in this folder before playing or opening game settings. Updates and repair remain available.");
         using(FileStream s=new FileStream(marker,FileMode.Open,FileAccess.Read,FileShare.Read)) {
           if(s.Length>65536) throw new InvalidDataException("This installation is incomplete. Run the complete community setup in this folder before playing or opening game settings. Updates and repair remain available.");
-          byte[] be=new byte[4]; int q=s.Read(be,0,4), prefix=0; Encoding enc=new UTF8Encoding(false,true);
+          byte[] bom=new byte[4]; int read=s.Read(bom,0,4), prefix=0; Encoding enc=new UTF8Encoding(false,true);
           // UTF-32 byte order marks are rejected outright because only UTF-8 and UTF-16 are
           // decoded here.
-          if(q>=4 && ((be[0]==255&&be[1]==254&&be[2]==0&&be[3]==0)||(be[0]==0&&be[1]==0&&be[2]==254&&be[3]==255))) throw new InvalidDataException("This installation is incomplete. Run the complete community setup in this folder before playing or opening game settings. Updates and repair remain available.");
+          if(read>=4 && ((bom[0]==255&&bom[1]==254&&bom[2]==0&&bom[3]==0)||(bom[0]==0&&bom[1]==0&&bom[2]==254&&bom[3]==255))) throw new InvalidDataException("This installation is incomplete. Run the complete community setup in this folder before playing or opening game settings. Updates and repair remain available.");
           // Defaults to strict UTF-8 without a mark; the strict decoders throw on invalid bytes,
           // which the catch below turns into "incomplete".
-          if(q>=3&&be[0]==239&&be[1]==187&&be[2]==191) prefix=3; else if(q>=2&&be[0]==255&&be[1]==254){enc=new UnicodeEncoding(false,false,true);prefix=2;} else if(q>=2&&be[0]==254&&be[1]==255){enc=new UnicodeEncoding(true,false,true);prefix=2;}
+          if(read>=3&&bom[0]==239&&bom[1]==187&&bom[2]==191) prefix=3; else if(read>=2&&bom[0]==255&&bom[1]==254){enc=new UnicodeEncoding(false,false,true);prefix=2;} else if(read>=2&&bom[0]==254&&bom[1]==255){enc=new UnicodeEncoding(true,false,true);prefix=2;}
           // Reads the whole file, which the size check keeps at 64 KiB or less; a short read means
           // the file shrank while open.
           s.Position=0; byte[] b=new byte[(int)s.Length]; for(int total=0;total<b.Length;){int n=s.Read(b,total,b.Length-total); if(n==0) throw new InvalidDataException("This installation is incomplete. Run the complete community setup in this folder before playing or opening game settings. Updates and repair remain available."); total+=n;}
@@ -209,7 +209,7 @@ namespace ForeverLauncher {
         if(p.ExitCode!=0) throw new InvalidDataException("Campaign import failed. Check the campaign ZIP and try again.");
         // Only the last non-empty output line is parsed as the result.
         var last=all.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
-        return (Dictionary<string,object>)LocalJson.Parse(last);
+        return LocalJson.Parse(last);
       }});
     }
   }

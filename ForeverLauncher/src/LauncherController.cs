@@ -779,11 +779,11 @@ namespace ForeverLauncher
             Version installed = Installation.VersionAt(gameRoot);
             // Verification uses the newer of the installed game version and the launcher build as
             // its baseline.
-            Version revision = installed > Program.BuildVersion ? installed : Program.BuildVersion;
+            Version baseline = installed > Program.BuildVersion ? installed : Program.BuildVersion;
             // This counts as a rollback only when the game is older than the launcher and the
             // package exactly matches the launcher build.
             bool rollback = installed < Program.BuildVersion && prepared.Metadata.Version == Program.BuildVersion;
-            UpdateApplyPlan plan = LauncherUpdates.VerifyForApply(prepared.Path, prepared.Metadata.Version.ToString(), prepared.Metadata.Sha256, prepared.Metadata.Bytes, revision, gameRoot, rollback);
+            UpdateApplyPlan plan = LauncherUpdates.VerifyForApply(prepared.Path, prepared.Metadata.Version.ToString(), prepared.Metadata.Sha256, prepared.Metadata.Bytes, baseline, gameRoot, rollback);
             Installation.AssertSafeForGameUpdate(gameRoot, plan.Version);
             string updateRoot = Path.Combine(state, "Updates"); Directory.CreateDirectory(updateRoot);
             string helper = Path.Combine(updateRoot, "ApplyUpdate-" + Guid.NewGuid().ToString("N") + ".exe");
@@ -792,15 +792,15 @@ namespace ForeverLauncher
             // cannot be replaced while in use. The copy's hash must match before it is trusted.
             File.Copy(currentExe, helper);
             if (LocalJson.Hash(currentExe) != LocalJson.Hash(helper)) throw new IOException("Update helper verification failed.");
-            string plan2 = Path.Combine(updateRoot, "apply-" + Guid.NewGuid().ToString("N") + ".json");
+            string planPath = Path.Combine(updateRoot, "apply-" + Guid.NewGuid().ToString("N") + ".json");
             Process current = Process.GetCurrentProcess();
-            LocalJson.Save(plan2, new Dictionary<string, object>
+            LocalJson.Save(planPath, new Dictionary<string, object>
             {
                 { "format", "forever-update-plan-v1" }, { "root", gameRoot }, { "installer", prepared.Path },
                 { "version", prepared.Metadata.Version.ToString() }, { "sha256", prepared.Metadata.Sha256 }, { "bytes", prepared.Metadata.Bytes },
                 { "parent_pid", current.Id }, { "parent_started", current.StartTime.ToUniversalTime().ToString("o") }, { "parent_path", currentExe }
             });
-            Process.Start(new ProcessStartInfo(helper, "--apply-update " + LocalJson.Quote(plan2)) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
+            Process.Start(new ProcessStartInfo(helper, "--apply-update " + LocalJson.Quote(planPath)) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
             // The window closes after the helper starts. The runner cannot be active here, so
             // Closing lets it through.
             form.Close();

@@ -41,8 +41,7 @@ namespace ForeverLauncher {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             try {
-                string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-                string game = baseDir;
+                string game = AppDomain.CurrentDomain.BaseDirectory;
                 if (args.Length == 2 && args[0] == "--game-root") game = args[1];
                 else if (args.Length != 0) throw new ArgumentException("Unknown launcher option.");
                 Installation.VerifyRuntime(AppDomain.CurrentDomain.BaseDirectory);
