@@ -51,7 +51,7 @@ namespace ForeverLauncher
             {
                 // Files shorter than 29 bytes or larger than 1 MiB are rejected before allocating,
                 // so the cast to int cannot overflow and a short header read cannot fail later.
-                if (stream.Length < 29 || stream.Length > 1048576)
+                if (stream.Length < 29 || stream.Length > GameSettingsCodec.MaximumBytes)
                     throw GameSettingsCodec.Invalid();
                 byte[] bytes = new byte[(int)stream.Length];
                 int offset = 0;
